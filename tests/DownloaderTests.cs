@@ -54,8 +54,7 @@ namespace ytdl.Tests
                 }
                 var body = File.ReadAllBytes(Path.Combine(Dir, "clip.mp4"));
                 ctx.Response.ContentLength64 = body.Length;
-                if (ctx.Request.HttpMethod != "HEAD")
-                    await ctx.Response.OutputStream.WriteAsync(body, 0, body.Length);
+                await ctx.Response.OutputStream.WriteAsync(body, 0, body.Length);
                 ctx.Response.Close();
             }
         }
