@@ -20,6 +20,7 @@ namespace ytdl.Tests
         public readonly string StallUrl;
         public readonly TaskCompletionSource<bool> StallAsked = new TaskCompletionSource<bool>();
         private readonly HttpListener listener = new HttpListener();
+        private readonly byte[] clip;
 
         public ClipServer()
         {
@@ -28,6 +29,7 @@ namespace ytdl.Tests
                 "-loglevel error -f lavfi -i testsrc=duration=2:size=160x120:rate=10 -f lavfi -i sine=duration=2 -shortest -c:v libx264 -c:a aac clip.mp4")
             { WorkingDirectory = Dir, UseShellExecute = false });
             ff.WaitForExit();
+            clip = File.ReadAllBytes(Path.Combine(Dir, "clip.mp4"));
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             string root = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
@@ -52,9 +54,8 @@ namespace ytdl.Tests
                     _ = Trickle(ctx.Response.OutputStream);
                     continue;
                 }
-                var body = File.ReadAllBytes(Path.Combine(Dir, "clip.mp4"));
-                ctx.Response.ContentLength64 = body.Length;
-                await ctx.Response.OutputStream.WriteAsync(body, 0, body.Length);
+                ctx.Response.ContentLength64 = clip.Length;
+                await ctx.Response.OutputStream.WriteAsync(clip, 0, clip.Length);
                 ctx.Response.Close();
             }
         }
