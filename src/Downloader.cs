@@ -114,6 +114,7 @@ namespace ytdl
                 p.Start();
                 var v = p.StandardOutput.ReadToEnd().Trim();
                 p.WaitForExit();
+                p.Close();
                 return v;
             });
             t.Start();
@@ -140,6 +141,7 @@ namespace ytdl
                 // have at least three tokens, or indexing throws inside the task.
                 var v = p.StandardOutput.ReadToEnd().Split(' ')[2];
                 p.WaitForExit();
+                p.Close();
                 return v;
             });
             t.Start();
@@ -177,7 +179,8 @@ namespace ytdl
                     if ((p == null) || (p.HasExited))
                         return;
                     p.Kill();
-                    p.WaitForExit();
+                    // A timed wait leaves the output's end to the download: two untimed waits race.
+                    p.WaitForExit(int.MaxValue);
                 }
                catch (Exception e)
                 {
@@ -232,16 +235,18 @@ namespace ytdl
                     MessageBox.Show(ex.Message + "\r\n" + ex.StackTrace, ex.GetType().ToString());
                 }
             });
+            var proc = p;
             await Task.Run(() =>
             {
-                p.Start();
-                p.BeginOutputReadLine();
-                p.WaitForExit();
+                proc.Start();
+                proc.BeginOutputReadLine();
+                proc.WaitForExit();
                 // WaitForExit happens before the field is cleared, so the busy check above holds
-                // for the whole run.
+                // for the whole run. Stop clears it too, so it is cleared here only if it still
+                // holds this process.
                 this.Output = "[Done]";
-                p.Close();
-                p = null;
+                proc.Close();
+                System.Threading.Interlocked.CompareExchange(ref p, null, proc);
             });
         }
 
@@ -262,14 +267,15 @@ namespace ytdl
             {
                 this.Output = e.Data;
             });
+            var proc = p;
             await Task.Run(() =>
             {
-                p.Start();
-                p.BeginOutputReadLine();
-                p.WaitForExit();
+                proc.Start();
+                proc.BeginOutputReadLine();
+                proc.WaitForExit();
                 this.Output = "[Done]";
-                p.Close();
-                p = null;
+                proc.Close();
+                System.Threading.Interlocked.CompareExchange(ref p, null, proc);
                 return;
             });
         }

@@ -41,7 +41,7 @@ namespace ytdl
             // This is a youtube-dl output template that the tool expands with each video's title
             // and extension.
             outFileTextBox.Text = "%(title)s.%(ext)s";
-            logQueue = new Queue();
+            logQueue = Queue.Synchronized(new Queue());
             // Log messages are queued and drained by this timer, one every 20 ms. This lets Log be
             // called from any thread without touching controls.
             logTimer = new System.Timers.Timer();

@@ -141,8 +141,13 @@ namespace ytdl.Tests
             var busy = d.DownloadMp3(server.Url, Folder("busy") + "/%(title)s.%(ext)s");
             Assert.True(busy.IsCompleted, "a download started while another runs");
 
-            var stopped = Task.WhenAll(d.Stop(), first);
+            var stopping = new TaskCompletionSource<Task>();
+            // The stopped download's task goes on only once Stop is over.
+            d.PropertyChanged += (s, e) => { if (d.Output == "[Done]") stopping.Task.Result.Wait(); };
+            stopping.SetResult(d.Stop());
+            var stopped = Task.WhenAll(stopping.Task.Result, first);
             Assert.True(await Task.WhenAny(stopped, Task.Delay(60000)) == stopped, "Stop did not end the download");
+            await stopped;
             Assert.False(Directory.Exists(Folder("busy")));
             await AssertDownloadsMp3(d, Folder("after stop"));
         }
