@@ -110,11 +110,11 @@ namespace ytdl
             si.UseShellExecute = false;
             var t = new Task<string>(() =>
             {
-                var p = new Process() { StartInfo = si };
-                p.Start();
-                var v = p.StandardOutput.ReadToEnd().Trim();
-                p.WaitForExit();
-                p.Close();
+                var proc = new Process() { StartInfo = si };
+                proc.Start();
+                var v = proc.StandardOutput.ReadToEnd().Trim();
+                proc.WaitForExit();
+                proc.Close();
                 return v;
             });
             t.Start();
@@ -134,14 +134,14 @@ namespace ytdl
             si.UseShellExecute = false;
             var t = new Task<string>(() =>
             {
-                var p = new Process();
-                p.StartInfo = si;
-                p.Start();
+                var proc = new Process();
+                proc.StartInfo = si;
+                proc.Start();
                 // Keeps the third space-separated token of the version banner. The output must
                 // have at least three tokens, or indexing throws inside the task.
-                var v = p.StandardOutput.ReadToEnd().Split(' ')[2];
-                p.WaitForExit();
-                p.Close();
+                var v = proc.StandardOutput.ReadToEnd().Split(' ')[2];
+                proc.WaitForExit();
+                proc.Close();
                 return v;
             });
             t.Start();
