@@ -206,7 +206,7 @@ namespace ytdl
                 CreateNoWindow = true,
                 UseShellExecute = false
             };
-            p.OutputDataReceived += new DataReceivedEventHandler((s, e) =>
+            p.OutputDataReceived += (s, e) =>
             {
                 try
                 {
@@ -234,7 +234,7 @@ namespace ytdl
                     // than reaching the awaiting caller.
                     MessageBox.Show(ex.Message + "\r\n" + ex.StackTrace, ex.GetType().ToString());
                 }
-            });
+            };
             var proc = p;
             await Task.Run(() =>
             {
@@ -263,10 +263,10 @@ namespace ytdl
                 CreateNoWindow = true,
                 UseShellExecute = false
             };
-            p.OutputDataReceived += new DataReceivedEventHandler((s, e) =>
+            p.OutputDataReceived += (s, e) =>
             {
                 this.Output = e.Data;
-            });
+            };
             var proc = p;
             await Task.Run(() =>
             {
@@ -276,7 +276,6 @@ namespace ytdl
                 this.Output = "[Done]";
                 proc.Close();
                 System.Threading.Interlocked.CompareExchange(ref p, null, proc);
-                return;
             });
         }
     }
